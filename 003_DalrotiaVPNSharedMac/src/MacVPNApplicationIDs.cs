@@ -3,10 +3,11 @@ using System.Security.Cryptography;
 using System.Text;
 using Dalrotia.Utilities.Mac;
 using Dalrotia.Utilities.Pcl;
+using Dalrotia.VPN.Core;
 
 namespace Dalrotia.VPN.Shared.Mac
 {
-    public class MacVpnApplicationIds
+    public class MacVpnApplicationIds : IApplicationIds
     {
         private readonly IOsInfo osInfo = new OsInfo();
         private string clientId;
@@ -23,6 +24,8 @@ namespace Dalrotia.VPN.Shared.Mac
                 return clientId;
             }
         }
+
+        public string TrackingId => GenerateUniqueId("dalrotia.tracking");
 
         private string GenerateUniqueId(string flavor)
         {
