@@ -34,14 +34,23 @@ namespace Dalrotia.VPN.Core
 
         public string Name { get; }
 
-        public async Task<string> Get(string pathAndQuery)
+        public Task<string> Get(string pathAndQuery)
         {
-            var request = new HttpRequestMessage(HttpMethod.Get, new Uri(new Uri(BaseUrl), pathAndQuery));
+            return Send(new HttpRequestMessage(HttpMethod.Get, new Uri(new Uri(BaseUrl), pathAndQuery)));
+        }
+
+        public Task<string> Post(string pathAndQuery, string json)
+        {
+            return Send(new HttpRequestMessage(HttpMethod.Post, new Uri(new Uri(BaseUrl), pathAndQuery)) { Content = new StringContent(json, System.Text.Encoding.UTF8, "application/json") });
+        }
+
+        private async Task<string> Send(HttpRequestMessage request)
+        {
             var token = DiContainer.Resolve<IOAuth>()?.AccessToken;
             if (!string.IsNullOrEmpty(token))
                 request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
             var response = await client.SendAsync(request).ConfigureAwait(false);
-            Log.Debug($"{Name}: GET {pathAndQuery} {(int)response.StatusCode}");
+            Log.Debug($"{Name}: {request.Method} {request.RequestUri} {(int)response.StatusCode}");
             response.EnsureSuccessStatusCode();
             return await response.Content.ReadAsStringAsync().ConfigureAwait(false);
         }
