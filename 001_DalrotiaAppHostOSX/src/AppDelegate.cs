@@ -147,7 +147,7 @@ namespace Dalrotia.AppHost.OSX
                 // build.
                 CheckForEarlyBirdTrial();
 
-                applicationIds = new ApplicationIds();
+                applicationIds = new MacVpnApplicationIds();
 	            DiContainer.SetInstance(applicationIds);
 
                 Logger.Initialize("AppHost.log");

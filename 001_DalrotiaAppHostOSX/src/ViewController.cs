@@ -27,7 +27,7 @@ namespace Dalrotia.AppHost.OSX
 	    private readonly RateMe rateMe;
 	    private readonly FastFeedback fastFeedback;
 
-	    [Outlet] WebKit.WebView WebView { get; set; }
+	    [Outlet] internal WebKit.WebView WebView { get; set; }
         public Messaging.Router Router { get; set; }
 
         private ScriptingObject scriptingObject;

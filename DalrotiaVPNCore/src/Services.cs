@@ -132,3 +132,38 @@ namespace Dalrotia.VPN.Core
         }
     }
 }
+
+namespace Dalrotia.VPN.Core
+{
+    public interface IFeatures
+    {
+        bool IsActive(string feature);
+    }
+
+    public interface IInternetAvailabilityMonitor
+    {
+    }
+
+    public interface IUserNotificationCenter
+    {
+        void Show(string title, string text);
+    }
+
+    public class License : IDisposable
+    {
+        public void Dispose()
+        {
+        }
+    }
+}
+
+namespace Dalrotia.Utilities.Pcl
+{
+    public interface IPing
+    {
+        /// <summary>
+        /// The round trip in milliseconds, or -1 when the host does not answer.
+        /// </summary>
+        Task<long> Send(string host);
+    }
+}

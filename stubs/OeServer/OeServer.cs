@@ -1,5 +1,5 @@
 // Stand-in for the backend servers on one loopback port: the OE API (profile, device, payment
-// URLs, dashboard login), the ACP websocket and the endpoints that only receive (tracking, status
+// URLs, dashboard login, sign-in at /test/token/<user>), the ACP websocket and the endpoints that only receive (tracking, status
 // reports, pings). Every request is kept and listed at /test/requests; payment is a billing
 // stand-in that stays unpaid until a test posts /test/pay/<device>.
 using System;
@@ -93,6 +93,8 @@ namespace Dalrotia.Stubs
                 answer = new JObject { ["device"] = segments[1], ["paid"] = false };
             else if (path.StartsWith("/test/pay/"))
                 answer = await Pay(long.Parse(segments[2])) ? answer : null;
+            else if (segments[0] == "test" && segments[1] == "token")
+                answer = new JObject { ["access_token"] = Token(segments[2]) };
             else if (path == "/test/requests")
                 answer = new JArray(requests.Where(r => (string)r["path"] == request.QueryString["path"]));
             else if (segments.Length == 5 && segments[1] == "auth" && segments[3] == "jwt")

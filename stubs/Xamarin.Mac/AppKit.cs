@@ -34,13 +34,43 @@ namespace AppKit
             SynchronizationContext.SetSynchronizationContext(new MainLoopContext());
         }
 
+        private static Thread mainThread;
+
         internal static void Post(Action action) => queue.Add(action);
+
+        /// <summary>
+        /// Runs the action on the main loop and waits for it, as performSelectorOnMainThread does.
+        /// </summary>
+        internal static void Invoke(Action action)
+        {
+            if (mainThread == null || Thread.CurrentThread == mainThread)
+            {
+                action();
+                return;
+            }
+            using (var done = new ManualResetEventSlim())
+            {
+                Post(() =>
+                {
+                    try
+                    {
+                        action();
+                    }
+                    finally
+                    {
+                        done.Set();
+                    }
+                });
+                done.Wait();
+            }
+        }
 
         public static void Main(string[] args)
         {
             var plist = XDocument.Load(Path.Combine(AppContext.BaseDirectory, "Info.plist"));
             var storyboard = plist.Descendants("key").First(k => k.Value == "NSMainStoryboardFile").ElementsAfterSelf().First().Value;
             var app = SharedApplication;
+            mainThread = Thread.CurrentThread;
             app.Delegate = (NSApplicationDelegate)NSStoryboard.FromName(storyboard, null).InstantiateApplicationDelegate();
             sigterm = PosixSignalRegistration.Create(PosixSignal.SIGTERM, context =>
             {

@@ -73,7 +73,7 @@ namespace Foundation
 
         public void InvokeOnMainThread(Action action)
         {
-            AppKit.NSApplication.Post(action);
+            AppKit.NSApplication.Invoke(action);
         }
 
         public void Dispose()
@@ -316,5 +316,22 @@ namespace Foundation
 
             public void Dispose() => dispose();
         }
+    }
+}
+
+namespace Foundation
+{
+    public class NSUserNotification : NSObject
+    {
+        public string Title { get; set; }
+
+        public string InformativeText { get; set; }
+    }
+
+    public class NSUserNotificationCenter : NSObject
+    {
+        public static NSUserNotificationCenter DefaultUserNotificationCenter { get; } = new NSUserNotificationCenter();
+
+        public void DeliverNotification(NSUserNotification notification) => System.Console.WriteLine($"notification {notification.Title}: {notification.InformativeText}");
     }
 }

@@ -27,7 +27,8 @@ namespace WebKit
                 Console.WriteLine($"unknown command {line}");
                 return;
             }
-            Runtime.Send(value.Handle, Selector.GetHandle(target.Substring(dot + 1)), NSString.CreateNative(space < 0 ? "" : line.Substring(space + 1)));
+            var selector = target.Substring(dot + 1) + (space < 0 || target.EndsWith(":") ? "" : ":");
+            Runtime.Send(value.Handle, Selector.GetHandle(selector), NSString.CreateNative(space < 0 ? "" : line.Substring(space + 1)));
         }
     }
 

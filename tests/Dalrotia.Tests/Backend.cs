@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Concurrent;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net.Http;
@@ -41,6 +42,7 @@ namespace Dalrotia.Tests
                 settings.Set(key, "");
             settings.Set("oe_api", Url);
             settings.Set("oe_websocket", $"ws://127.0.0.1:{Port}/acp");
+            settings.Set("tracking_url", Url + "track");
             foreach (var (key, value) in values)
                 settings.Set(key, value);
             DiContainer.SetInstance<ISettings>(settings);
@@ -58,6 +60,20 @@ namespace Dalrotia.Tests
             DiContainer.Register<IUserManagement>(exportedTypes);
             DiContainer.Register<IStore>(exportedTypes);
             DiContainer.SetInstance<IOeApi>(new OeApi(VpnSettings.OeApiUrl));
+        }
+
+        /// <summary>
+        /// Starts the gateway stand-in and points the OpenVPN settings at it.
+        /// </summary>
+        public static async Task<Process> StartGateway(Settings settings)
+        {
+            var folder = Directory.CreateTempSubdirectory("gateway").FullName;
+            var gateway = Process.Start("bash", $"{Root}/stubs/gateway/start.sh 11941 {folder}");
+            await Until(() => File.Exists($"{folder}/cert.pem") && new FileInfo($"{folder}/cert.pem").Length > 0);
+            await Task.Delay(1000);
+            settings.Set("openvpn_port", "11941");
+            settings.Set("openvpn_ca", File.ReadAllText($"{folder}/cert.pem"));
+            return gateway;
         }
 
         public static JArray Requests(string path) => JArray.Parse(client.GetStringAsync($"{Url}test/requests?path={Uri.EscapeDataString(path)}").Result);

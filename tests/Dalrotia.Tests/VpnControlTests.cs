@@ -1,5 +1,3 @@
-using System.Diagnostics;
-using System.IO;
 using System.Threading.Tasks;
 using Dalrotia.Messaging;
 using Dalrotia.VPN.Core;
@@ -34,13 +32,9 @@ namespace Dalrotia.Tests
         [Fact]
         public async Task OpenVpnConnectsToTheGatewayAndRefusesAWrongToken()
         {
-            var folder = Directory.CreateTempSubdirectory("gateway").FullName;
-            var gateway = Process.Start("bash", $"{Backend.Root}/stubs/gateway/start.sh 11941 {folder}");
+            var gateway = await Backend.StartGateway(Backend.Settings(("oe_user", Backend.User("traveller"))));
             try
             {
-                await Backend.Until(() => File.Exists($"{folder}/cert.pem"));
-                await Task.Delay(1000);
-                Backend.Settings(("oe_user", Backend.User("traveller")), ("openvpn_port", "11941"), ("openvpn_ca", File.ReadAllText($"{folder}/cert.pem")));
                 Backend.LoadConnector();
                 var router = Controller(new OpenVpnManager(new SocketWrapper(), new FileFactory()));
 
