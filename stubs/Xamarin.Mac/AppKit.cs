@@ -35,6 +35,7 @@ namespace AppKit
         }
 
         private static Thread mainThread;
+        private static string pidFile;
 
         internal static void Post(Action action) => queue.Add(action);
 
@@ -68,7 +69,8 @@ namespace AppKit
         public static void Main(string[] args)
         {
             var plist = XDocument.Load(Path.Combine(AppContext.BaseDirectory, "Info.plist"));
-            var storyboard = plist.Descendants("key").First(k => k.Value == "NSMainStoryboardFile").ElementsAfterSelf().First().Value;
+            string Value(string key) => plist.Descendants("key").First(k => k.Value == key).ElementsAfterSelf().First().Value;
+            var storyboard = Value("NSMainStoryboardFile");
             var app = SharedApplication;
             mainThread = Thread.CurrentThread;
             app.Delegate = (NSApplicationDelegate)NSStoryboard.FromName(storyboard, null).InstantiateApplicationDelegate();
@@ -79,6 +81,8 @@ namespace AppKit
             });
             new Thread(ReadInput) { IsBackground = true }.Start();
             app.Delegate.AwakeFromNib();
+            pidFile = Path.Combine(Path.GetTempPath(), Value("CFBundleName") + ".pid");
+            File.WriteAllText(pidFile, Environment.ProcessId.ToString());
             app.Delegate.DidBecomeActive(new NSNotification());
             foreach (var action in queue.GetConsumingEnumerable())
             {
@@ -96,6 +100,8 @@ namespace AppKit
         public void Terminate(NSObject sender)
         {
             Delegate?.WillTerminate(new NSNotification());
+            if (pidFile != null)
+                File.Delete(pidFile);
             Console.WriteLine("terminated");
             Environment.Exit(0);
         }

@@ -240,6 +240,7 @@ namespace Foundation
         private readonly List<(string Key, Action<NSObservedChange> Callback)> observers = new List<(string, Action<NSObservedChange>)>();
         private Dictionary<string, string> values = new Dictionary<string, string>();
         private FileSystemWatcher watcher;
+        private DateTime readTime;
 
         public static NSUserDefaults StandardUserDefaults { get; } = new NSUserDefaults();
 
@@ -252,7 +253,11 @@ namespace Foundation
         public string StringForKey(string key)
         {
             lock (sync)
+            {
+                if (File.GetLastWriteTimeUtc(path) != readTime)
+                    Reload();
                 return values.TryGetValue(key, out var value) ? value : null;
+            }
         }
 
         public void SetString(string value, string key)
@@ -292,6 +297,7 @@ namespace Foundation
                 Dictionary<string, string> read;
                 try
                 {
+                    readTime = File.GetLastWriteTimeUtc(path);
                     read = File.Exists(path) ? Newtonsoft.Json.JsonConvert.DeserializeObject<Dictionary<string, string>>(File.ReadAllText(path)) : new Dictionary<string, string>();
                 }
                 catch (IOException)
