@@ -38,8 +38,7 @@ namespace Dalrotia.Tests
         public static Settings Settings(params (string Key, string Value)[] values)
         {
             var settings = new Settings();
-            foreach (var key in new[] { "OAuth", "oe_user" })
-                settings.Set(key, "");
+            File.Delete(Path.Combine(Environment.GetEnvironmentVariable("HOME"), ".config/Dalrotia/defaults.json"));
             settings.Set("oe_api", Url);
             settings.Set("oe_websocket", $"ws://127.0.0.1:{Port}/acp");
             settings.Set("tracking_url", Url + "track");
