@@ -300,7 +300,7 @@ namespace Foundation
                     readTime = File.GetLastWriteTimeUtc(path);
                     read = File.Exists(path) ? Newtonsoft.Json.JsonConvert.DeserializeObject<Dictionary<string, string>>(File.ReadAllText(path)) : new Dictionary<string, string>();
                 }
-                catch (IOException)
+                catch (Exception e) when (e is IOException || e is Newtonsoft.Json.JsonException)
                 {
                     return;
                 }
