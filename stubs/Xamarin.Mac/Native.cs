@@ -120,7 +120,7 @@ namespace Dalrotia.Native
             Marshal.WriteIntPtr(NativeLibrary.GetExport(loaded, "p_" + name), (IntPtr)entry);
         }
 
-        private static IntPtr Guard(Func<IntPtr> call)
+        private static IntPtr Guard(Func<IntPtr> call, SecStatusCode failure = SecStatusCode.Param)
         {
             try
             {
@@ -129,7 +129,7 @@ namespace Dalrotia.Native
             catch (Exception e)
             {
                 Console.Error.WriteLine($"native: {e}");
-                return (IntPtr)(int)SecStatusCode.Param;
+                return (IntPtr)(int)failure;
             }
         }
 
@@ -142,7 +142,7 @@ namespace Dalrotia.Native
         private static NSMutableDictionary Find(IntPtr query) => SecKeyChain.Find((NSDictionary)Runtime.Get(query));
 
         [UnmanagedCallersOnly]
-        private static IntPtr MsgSend(IntPtr r, IntPtr s, IntPtr a, IntPtr b, IntPtr c, IntPtr d, IntPtr e) => Guard(() => Runtime.Send(r, s, a, b, c, d, e));
+        private static IntPtr MsgSend(IntPtr r, IntPtr s, IntPtr a, IntPtr b, IntPtr c, IntPtr d, IntPtr e) => Guard(() => Runtime.Send(r, s, a, b, c, d, e), SecStatusCode.Success);
 
         [UnmanagedCallersOnly]
         private static IntPtr Release(IntPtr a, IntPtr b, IntPtr c, IntPtr d, IntPtr e, IntPtr f, IntPtr g) => IntPtr.Zero;
