@@ -15,7 +15,7 @@ namespace Dalrotia.VPN.Core
     }
 
     /// <summary>
-    /// GET requests to one resource of the OE API, with the current bearer token.
+    /// Requests to one resource of the OE API, with the current bearer token.
     /// </summary>
     public class ApiClient<T>
     {
