@@ -86,7 +86,7 @@ namespace Dalrotia.Stubs
             if (path == "/v2/me")
                 answer = subject == null ? null : new JObject { ["data"] = new JObject { ["id"] = subject, ["type"] = "users", ["attributes"] = new JObject { ["email"] = $"{subject}@oe.example" } } };
             else if (path == "/v2/my-device")
-                answer = subject != null && devices.TryGetValue(subject, out var device) ? new JObject { ["data"] = new JObject { ["id"] = device } } : null;
+                answer = subject == null ? null : new JObject { ["data"] = new JObject { ["id"] = devices.GetOrAdd(subject, _ => devices.Count + 1) } };
             else if (path == "/v2/payment-urls")
                 answer = new JObject { ["data"] = new JArray(new JObject { ["attributes"] = new JObject { ["url"] = $"{prefix}pay/{request.QueryString["filter[device]"]}" } }) };
             else if (segments[0] == "pay")
@@ -125,8 +125,8 @@ namespace Dalrotia.Stubs
         }
 
         /// <summary>
-        /// ACP: a "PUT /v2/my-device" message registers the device of the bearer's user and binds
-        /// it to this socket.
+        /// ACP: a "PUT /v2/my-device" message binds the device of the bearer's user, made on first
+        /// use, to this socket.
         /// </summary>
         private async Task Acp(WebSocket socket)
         {

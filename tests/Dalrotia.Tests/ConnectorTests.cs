@@ -63,12 +63,13 @@ namespace Dalrotia.Tests
             var acpBefore = Backend.Requests("/v2/my-device").Count(r => (string)r["method"] == "ACP");
 
             await router.Handle(new Message { Method = "purchase" });
+            var device = Backend.Requests("/v2/payment-urls").Last()["query"].ToString().Split('=')[1].Split('&')[0];
+            await Backend.Until(() => Backend.Requests($"/pay/{device}").Count == 1);
             await router.Handle(new Message { Method = "purchase" });
 
             var acp = Backend.Requests("/v2/my-device").Where(r => (string)r["method"] == "ACP").ToList();
             Assert.Equal(acpBefore + 1, acp.Count);
             Assert.Contains($"Bearer {OeServer.Token("buyer")}", (string)acp.Last()["body"]);
-            var device = Backend.Requests("/v2/payment-urls").Last()["query"].ToString().Split('=')[1].Split('&')[0];
             await Backend.Until(() => Backend.Requests($"/pay/{device}").Count == 2);
 
             Assert.True((await Backend.Post($"test/pay/{device}")).IsSuccessStatusCode);
