@@ -159,7 +159,7 @@ namespace Dalrotia.VPN.Shared.Mac
                 protocol.SharedSecretReference = GetKeyChainRecordReference();
             }
 
-            protocol.LocalIdentifier = $"{credentials.UserName}:{credentials.Password}@tunnel-gateway.example";
+            protocol.LocalIdentifier = $"{credentials.UserName}@tunnel-gateway.example";
         }
 
         private bool IsReferenceValid(SecRecordPersistentReference keyChainRecordReference, string expectedValueData)

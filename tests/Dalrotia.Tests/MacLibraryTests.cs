@@ -76,7 +76,7 @@ namespace Dalrotia.Tests
             await configurator.ConfigureProfileAsync(Region, Device);
             var protocol = (NEVpnProtocolIke2)NEVpnManager.SharedManager.ProtocolConfiguration;
             Assert.True(NEVpnManager.SharedManager.Enabled);
-            Assert.Equal(("127.0.0.1", "tunnel-gateway.example", "device:token@tunnel-gateway.example"), (protocol.ServerAddress, protocol.RemoteIdentifier, protocol.LocalIdentifier));
+            Assert.Equal(("127.0.0.1", "tunnel-gateway.example", "device@tunnel-gateway.example"), (protocol.ServerAddress, protocol.RemoteIdentifier, protocol.LocalIdentifier));
             var secret = SecKeyChain.QueryAsRecord(new SecRecord(SecKind.GenericPassword) { Service = "TestRecord" }, out _);
             Assert.Equal(("test label", "<shared-secret>"), (secret.Label, secret.ValueData.ToString()));
             Assert.Equal(ProfileAuthorizationStatus.Unauthorized, await configurator.GetProfileAuthorizationStatusAsync());
@@ -88,7 +88,7 @@ namespace Dalrotia.Tests
 
             await configurator.ConfigureProfileAsync(new RegionConnectionSettings { Host = "127.0.0.2" }, new Credentials { UserName = "other", Password = "new" });
             protocol = (NEVpnProtocolIke2)NEVpnManager.SharedManager.ProtocolConfiguration;
-            Assert.Equal(("127.0.0.2", "other:new@tunnel-gateway.example"), (protocol.ServerAddress, protocol.LocalIdentifier));
+            Assert.Equal(("127.0.0.2", "other@tunnel-gateway.example"), (protocol.ServerAddress, protocol.LocalIdentifier));
             Assert.Equal(ProfileAuthorizationStatus.Authorized, await configurator.GetProfileAuthorizationStatusAsync());
             Assert.Equal(SecStatusCode.Success, configurator.DebugInformation["KeyChainAddStatusCode"]);
         }

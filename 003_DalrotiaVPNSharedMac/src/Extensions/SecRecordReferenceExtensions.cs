@@ -9,7 +9,7 @@ namespace Dalrotia.VPN.Shared.Mac.Extensions
     {
         public static bool IsApplicationTrusted(this SecRecordReference secRecord, string applicationPath)
         {
-            var secRecordAccessReference = secRecord.GetAccessReference();
+            using var secRecordAccessReference = secRecord.GetAccessReference();
             if (secRecordAccessReference.Handle == IntPtr.Zero)
                 return false;
 

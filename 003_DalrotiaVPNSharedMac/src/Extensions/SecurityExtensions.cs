@@ -26,7 +26,7 @@ namespace Dalrotia.VPN.Shared.Mac.Extensions
             string[] trustedApplications,
             string description)
         {
-            var accessReference = CreateAccessReference(trustedApplications, description);
+            using var accessReference = CreateAccessReference(trustedApplications, description);
             SetAccessReference(secRecord, accessReference);
         }
 

@@ -16,11 +16,13 @@ namespace Dalrotia.VPN.Shared.Mac.FrameworkExtensions
 
         protected override void Dispose(bool disposing)
         {
-            if (disposing && Handle != IntPtr.Zero)
+            if (Handle != IntPtr.Zero)
             {
                 CoreFoundationFramework.SafeRelease(Handle);
                 Handle = IntPtr.Zero;
             }
+
+            base.Dispose(disposing);
         }
     }
 

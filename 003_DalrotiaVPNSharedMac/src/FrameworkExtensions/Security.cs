@@ -93,6 +93,7 @@ namespace Dalrotia.VPN.Shared.Mac.FrameworkExtensions
             finally
             {
                 CoreFoundationFramework.SafeRelease(applicationsHandle);
+                CoreFoundationFramework.SafeRelease(descriptionHandle);
             }
         }
 
@@ -207,11 +208,13 @@ namespace Dalrotia.VPN.Shared.Mac.FrameworkExtensions
 
         protected override void Dispose(bool disposing)
         {
-            if (disposing && Handle != IntPtr.Zero)
+            if (Handle != IntPtr.Zero)
             {
                 CoreFoundationFramework.SafeRelease(Handle);
                 Handle = IntPtr.Zero;
             }
+
+            base.Dispose(disposing);
         }
     }
 }
