@@ -398,14 +398,14 @@ namespace Dalrotia.AppHost.OSX
 
         /// <summary>
         /// Example: a button whose right edge is at 1000 and width is 24, with a 300-wide window,
-        /// gives x = round(1000 - 24 - 150) = 826.
+        /// gives x = round(1000 - 12 - 150) = 838.
         /// </summary>
         private CGRect CalculateWindowPosition()
         {
             CGRect buttonFrame = statusItemView.Window.Frame;
             CGRect frame = Controller.Window.Frame;
             // x: center below the button
-            frame.X = (float) Math.Round(buttonFrame.Right - buttonFrame.Width - (frame.Width/2));
+            frame.X = (float) Math.Round(buttonFrame.Right - (buttonFrame.Width/2) - (frame.Width/2));
             // y: display window with its top edge below the button
             frame.Y = buttonFrame.Top - frame.Height;
 
@@ -462,27 +462,29 @@ namespace Dalrotia.AppHost.OSX
         /// </summary>
         private void StartIconUpdaterTask()
         {
+            StopIconUpdaterTask();
             iconUpdaterCancellationTokenSource = new CancellationTokenSource();
-            
-            iconUpdaterTask = Task.Factory.StartNew(async () =>
+            var token = iconUpdaterCancellationTokenSource.Token;
+
+            iconUpdaterTask = Task.Run(async () =>
             {
-                iconUpdaterCancellationTokenSource.Token.ThrowIfCancellationRequested();
+                token.ThrowIfCancellationRequested();
                 int counter = 1;
-                while (!iconUpdaterCancellationTokenSource.Token.IsCancellationRequested)
+                while (!token.IsCancellationRequested)
                 {
                     // The counter maps 1, 2, 3, 4 to 1, 2, 3, 1 dots, so a remainder of 0 shows as
                     // 3.
                     int nrOfDotsInConnecting = counter % 3 == 0 ? 3 : counter % 3;
                     var iconName = $"Connecting.{nrOfDotsInConnecting}";
 
-                    InvokeOnMainThread(() => { statusItem.Button.Image = NSImage.ImageNamed(iconName); });
+                    BeginInvokeOnMainThread(() => { if (!token.IsCancellationRequested) statusItem.Button.Image = NSImage.ImageNamed(iconName); });
 
-                    await Task.Delay(300, iconUpdaterCancellationTokenSource.Token);
-                    iconUpdaterCancellationTokenSource.Token.ThrowIfCancellationRequested();
+                    await Task.Delay(300, token);
+                    token.ThrowIfCancellationRequested();
                     counter++;
                 }
 
-            }, iconUpdaterCancellationTokenSource.Token);
+            }, token);
 	    }
 
         /// <summary>
@@ -495,7 +497,14 @@ namespace Dalrotia.AppHost.OSX
                 return;
 
             iconUpdaterCancellationTokenSource?.Cancel();
-            iconUpdaterTask.Wait();
+            try
+            {
+                iconUpdaterTask.Wait();
+            }
+            catch (AggregateException)
+            {
+                // The loop ends by cancellation.
+            }
             iconUpdaterCancellationTokenSource?.Dispose();
             iconUpdaterCancellationTokenSource = null;
         }

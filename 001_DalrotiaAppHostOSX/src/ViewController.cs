@@ -96,7 +96,7 @@ namespace Dalrotia.AppHost.OSX
             // The page reaches native code through the "MacAppController" script object.
             WebView.WindowScriptObject.SetValueForKey(scriptingObject, new NSString("MacAppController"));
 
-            string indexUrl = Uri.EscapeUriString(System.IO.Path.Combine(NSBundle.MainBundle.ResourcePath, "App/index.html"));
+            string indexUrl = new Uri(System.IO.Path.Combine(NSBundle.MainBundle.ResourcePath, "App/index.html")).AbsoluteUri;
             var request = new NSUrlRequest(new NSUrl(indexUrl));
             WebView.MainFrame.LoadRequest(request);
         }

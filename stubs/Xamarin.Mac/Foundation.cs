@@ -76,6 +76,11 @@ namespace Foundation
             AppKit.NSApplication.Invoke(action);
         }
 
+        public void BeginInvokeOnMainThread(Action action)
+        {
+            AppKit.NSApplication.Post(action);
+        }
+
         public void Dispose()
         {
             Dispose(true);

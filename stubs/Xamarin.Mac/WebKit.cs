@@ -36,8 +36,9 @@ namespace WebKit
     {
         public void LoadRequest(NSUrlRequest request)
         {
-            var path = Uri.UnescapeDataString(request.Url.AbsoluteString);
-            Console.WriteLine(File.Exists(path) ? $"page loaded {path}" : $"page not loaded: no file {path}");
+            var url = request.Url.AbsoluteString;
+            var path = url.StartsWith("file://") ? new Uri(url).LocalPath : null;
+            Console.WriteLine(File.Exists(path) ? $"page loaded {path}" : $"page not loaded: no file at {url}");
         }
     }
 

@@ -27,7 +27,7 @@ namespace Dalrotia.Tests
             }
             using (var app = new AppHost())
             {
-                await app.WaitFor("window shown {X=1060,Y=318,Width=360,Height=560}");
+                await app.WaitFor("window shown {X=1072,Y=318,Width=360,Height=560}");
                 await app.WaitFor("page loaded /");
                 await Backend.Until(() => GuiOpened() == tracked + 1);
                 Assert.Contains(new MacVpnApplicationIds().TrackingId, (string)Backend.Requests("/track").Last()["body"]);
