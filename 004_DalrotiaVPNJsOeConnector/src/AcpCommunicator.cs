@@ -54,9 +54,13 @@ namespace Dalrotia.VPN.JsOeConnector
             }
 
             // IsConnected is set before the handlers are attached. A call made while the socket is
-            // open returns early, so the handlers are never attached twice.
+            // open returns early, and a reconnect detaches the handlers of the previous connection,
+            // so the handlers are never attached twice.
             IsConnected = true;
 
+            webSocket.OnMessage -= WebSocketOnMessageHandler;
+            webSocket.OnClose -= WebSocketOnCloseHandler;
+            webSocket.OnError -= WebSocketOnErrorHandler;
             webSocket.OnMessage += WebSocketOnMessageHandler;
             webSocket.OnClose += WebSocketOnCloseHandler;
             webSocket.OnError += WebSocketOnErrorHandler;

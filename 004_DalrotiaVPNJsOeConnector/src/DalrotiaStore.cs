@@ -39,8 +39,9 @@ namespace Dalrotia.VPN.JsOeConnector
                     {
                         Log.Debug("Connecting ACP Communicator...");
                         await acpCommunicator.StartListening();
-                        // Attached only when a new connection is made, so the handler is not
-                        // stacked on repeated purchases.
+                        // Attached only when a new connection is made, and detached first, so the
+                        // handler is not stacked on repeated purchases or reconnects.
+                        acpCommunicator.OAuthNotifications -= OAuthNotificationsHandler;
                         acpCommunicator.OAuthNotifications += OAuthNotificationsHandler;
                     }
 

@@ -76,6 +76,12 @@ namespace Dalrotia.Tests
             await Backend.Until(() => page.Last("newAccessToken") != null);
             Assert.Equal(OeServer.Token("buyer", true), JObject.Parse((string)page.Last("newAccessToken").Params)["access_token"].ToString());
             await Backend.Until(() => !Backend.Post($"test/pay/{device}").Result.IsSuccessStatusCode);
+
+            var tokens = page.Messages.Count(m => m.Method == "newAccessToken");
+            await router.Handle(new Message { Method = "purchase" });
+            Assert.True((await Backend.Post($"test/pay/{device}")).IsSuccessStatusCode);
+            await Task.Delay(500);
+            Assert.Equal(tokens + 1, page.Messages.Count(m => m.Method == "newAccessToken"));
         }
 
         [Fact]
