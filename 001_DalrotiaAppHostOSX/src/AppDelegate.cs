@@ -161,13 +161,13 @@ namespace Dalrotia.AppHost.OSX
                 
                 // A "devTrackingEnvironment" setting of exactly "1" selects the development token;
                 // any other value selects production.
-                var trackingEnvironment = settings.Get("devTrackingEnvironment", "") == "1" ? productSettings.MixpanelDevToken : productSettings.MixpanelProdToken;
+                var trackingToken = settings.Get("devTrackingEnvironment", "") == "1" ? productSettings.MixpanelDevToken : productSettings.MixpanelProdToken;
                 var platformSpecificApplicationKey = "MacDesktop";
                 if (osxDevice.IsSandboxed())
                 {
 		            platformSpecificApplicationKey = "MacApp";
                 }
-                var mixpanelTracker = new MixpanelTracker(applicationIds.TrackingId, trackingEnvironment, platformSpecificApplicationKey);
+                var mixpanelTracker = new MixpanelTracker(applicationIds.TrackingId, trackingToken, platformSpecificApplicationKey);
 	            DiContainer.SetInstance<IMixpanelTracker>(mixpanelTracker);
 
 	            var qtSettingsMigrator = new QtSettingsMigrator();
@@ -411,10 +411,10 @@ namespace Dalrotia.AppHost.OSX
 
             // Only the first screen's right edge is checked; a window that would pass it is
             // shifted left by the overflow.
-            var any = NSScreen.Screens[0].Frame;
-            if (frame.Right > any.Right)
+            var screenFrame = NSScreen.Screens[0].Frame;
+            if (frame.Right > screenFrame.Right)
             {
-                frame.X = frame.X - (frame.Right - any.Right);
+                frame.X = frame.X - (frame.Right - screenFrame.Right);
             }
             return frame;
         }

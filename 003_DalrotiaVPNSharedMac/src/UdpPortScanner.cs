@@ -39,13 +39,13 @@ namespace Dalrotia.VPN.Shared.Mac
 
         public async Task<bool> AreIPSecPortsOpen()
         {
-            var isUdp500Opened = await IsUdpPortOpened(IPSecPort500);
-            if (isUdp500Opened)
+            var arePortsOpen = await IsUdpPortOpened(IPSecPort500);
+            if (arePortsOpen)
             {
-                isUdp500Opened = await IsUdpPortOpened(IPSecPort4500);
+                arePortsOpen = await IsUdpPortOpened(IPSecPort4500);
             }
 
-            return isUdp500Opened;
+            return arePortsOpen;
         }
     }
 }

@@ -258,16 +258,16 @@ namespace Dalrotia.VPN.Shared.Mac
 
         private void SaveRecord(SecRecord record)
         {
-            var satus = SecKeyChain.Add(record);
-            if (satus == SecStatusCode.DuplicateItem)
+            var status = SecKeyChain.Add(record);
+            if (status == SecStatusCode.DuplicateItem)
             {
                 SecKeyChain.Remove(record);
-                satus = SecKeyChain.Add(record);
+                status = SecKeyChain.Add(record);
             }
 
-            if (satus != SecStatusCode.Success)
+            if (status != SecStatusCode.Success)
             {
-                throw new Exception($"Failed to setup KeyChain. Error: {satus.ToString()}");
+                throw new Exception($"Failed to setup KeyChain. Error: {status.ToString()}");
             }
         }
     }

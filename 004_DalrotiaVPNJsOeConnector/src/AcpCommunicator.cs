@@ -139,9 +139,9 @@ namespace Dalrotia.VPN.JsOeConnector
                 }
 
 
-                var socjObject = JsonConvert.DeserializeObject<JObject>(e.Value);
+                var acpMessage = JsonConvert.DeserializeObject<JObject>(e.Value);
                 // Verify this is an ACP message else move on
-                if (socjObject.TryGetValue("path", StringComparison.OrdinalIgnoreCase, out JToken path))
+                if (acpMessage.TryGetValue("path", StringComparison.OrdinalIgnoreCase, out JToken path))
                 {
                     Log.Debug($"Acp Notification {path.ToString()}: {e.Value}");
                     if (string.Compare(path.ToString(), "/oauth", StringComparison.OrdinalIgnoreCase) == 0)
@@ -149,7 +149,7 @@ namespace Dalrotia.VPN.JsOeConnector
                         // Only messages whose path equals "/oauth", ignoring case, reach
                         // subscribers. A missing payload makes the indexer return null and the
                         // call throws, and the catch below only logs it.
-                        OAuthNotifications?.Invoke(this, new EventArgs<JObject>(socjObject["payload"].ToObject<JObject>()));
+                        OAuthNotifications?.Invoke(this, new EventArgs<JObject>(acpMessage["payload"].ToObject<JObject>()));
                     }
                 }
             }

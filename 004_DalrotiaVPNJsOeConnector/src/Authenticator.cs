@@ -33,7 +33,7 @@ namespace Dalrotia.VPN.JsOeConnector
 
         /// <summary>
         /// Initializes a new instance of the <see cref="Authenticator"/> class.
-        /// This is the main counstroctor. It needs the @settings as parameter for initializing the 'userProfile'.
+        /// This is the main constructor. It needs the @settings as parameter for initializing the 'userProfile'.
         /// </summary>
         /// <param name="settings"></param>
         public Authenticator(ISettings settings)
@@ -90,7 +90,7 @@ namespace Dalrotia.VPN.JsOeConnector
         {
             // Each read raises AccessTokenRequest first, so a handler can push a fresher token
             // before the cached one is returned.
-            get { return RetriveToken(); }
+            get { return RetrieveToken(); }
         }
 
         public string AccessTokenHash
@@ -132,7 +132,7 @@ namespace Dalrotia.VPN.JsOeConnector
         public event EventHandler RefreshAccessTokenRequest;
 
         /// <summary>
-        /// Evens occurs when an AccessToken is received.
+        /// Occurs when an AccessToken is received.
         /// </summary>
         /// <param name="newToken">The new AccessToken.</param>
         [Routing("accessToken")]
@@ -156,7 +156,7 @@ namespace Dalrotia.VPN.JsOeConnector
             Clear();
         }
 
-        private string RetriveToken()
+        private string RetrieveToken()
         {
             AccessTokenRequest?.Invoke(this, EventArgs.Empty);
             // Never returns null; callers test for an empty string instead.

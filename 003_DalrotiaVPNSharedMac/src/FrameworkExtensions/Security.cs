@@ -168,7 +168,7 @@ namespace Dalrotia.VPN.Shared.Mac.FrameworkExtensions
         {
         }
 
-        public static SecRecordReference FromPersistenReference(SecRecordPersistentReference persistentReference)
+        public static SecRecordReference FromPersistentReference(SecRecordPersistentReference persistentReference)
         {
             return SecurityFramework.SecKeychainItemCopyFromPersistentReference(persistentReference);
         }
