@@ -110,14 +110,12 @@ namespace Dalrotia.AppHost.OSX
         [Routing("features/get")]
         public JObject Features()
         {
-            var features = new JObject()
+            return new JObject()
             {
                 ["disableTracking"] = true,
                 ["enableCancelConnecting"] = true,
                 ["trial"] = bool.Parse(settings.Get("early_bird", "false"))
             };
-            
-            return features;
         }
 
         [Routing("isSandBoxed")]

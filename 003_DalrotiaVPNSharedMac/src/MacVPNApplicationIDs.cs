@@ -34,8 +34,7 @@ namespace Dalrotia.VPN.Shared.Mac
             using (var algo = SHA1.Create())
             {
                 var hash = algo.ComputeHash(Encoding.UTF8.GetBytes($"{uuid}.{flavor}"));
-                var id = BitConverter.ToString(hash).Replace("-", string.Empty).ToLowerInvariant();
-                return id;
+                return BitConverter.ToString(hash).Replace("-", string.Empty).ToLowerInvariant();
             }
         }
     }

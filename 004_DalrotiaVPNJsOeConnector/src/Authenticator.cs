@@ -10,9 +10,6 @@ using Serilog;
 
 namespace Dalrotia.VPN.JsOeConnector
 {
-    using System;
-    using System.Threading.Tasks;
-
     /// <summary>
     /// Oe authenticator class.
     /// </summary>
@@ -63,7 +60,7 @@ namespace Dalrotia.VPN.JsOeConnector
                     // refresh handler is attached only once for the same reason.
                     if(userProfile == null)
                     {
-                        var jsonApiClient = new JsonApiClient<UserProfile>(new ApiClient<JObject>(
+                        userProfile = new JsonApiClient<UserProfile>(new ApiClient<JObject>(
                             settings.Get("oe_api", "https://api.oe.example/"),
                             "v2/me",
                             "UserProfile"))
@@ -71,8 +68,6 @@ namespace Dalrotia.VPN.JsOeConnector
                             //we don't want to try to get the user profile before having our token
                             InputDataValidator = () => { return !JwtToken.IsAnonymousToken(token); },
                         };
-
-                        userProfile = jsonApiClient;
 
                         // Fire-and-forget: failures are swallowed by CatchAll so a failed profile
                         // load never breaks the getter.

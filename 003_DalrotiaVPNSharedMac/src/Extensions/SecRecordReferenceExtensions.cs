@@ -37,7 +37,7 @@ namespace Dalrotia.VPN.Shared.Mac.Extensions
             CoreFoundation.CFString description;
             ushort promptSelector;
             SecurityFramework.SecACLCopyContents(aclData, out trustedApplications, out description, out promptSelector);
-            return trustedApplications.Any(data => ((CoreFoundationData)SecurityFramework.SecTrustedApplicationCopyData(data)).ToString() == applicationData.Value.ToString());
+            return trustedApplications.Any(data => SecurityFramework.SecTrustedApplicationCopyData(data).ToString() == applicationData.Value.ToString());
         }
     }
 }

@@ -175,7 +175,7 @@ namespace Dalrotia.VPN.Shared.Mac.FrameworkExtensions
 
         public static SecRecordReference FromRecord(SecRecord record)
         {
-            var query = (NSMutableDictionary)record.ToDictionary();
+            var query = record.ToDictionary();
             var dictionary = new NSMutableDictionary();
             dictionary.LowlevelSetObject(CoreFoundationFramework.BooleanTrue, SecurityFramework.SecReturnRef);
             dictionary.LowlevelSetObject(query.LowlevelObjectForKey(SecurityFramework.SecClass), SecurityFramework.SecClass);
