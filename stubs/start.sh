@@ -3,7 +3,7 @@
 # at them, then runs the app with the given arguments; everything stops with the app.
 set -e
 cd "$(dirname "$0")/.."
-dotnet build -v q -nologo 001_DalrotiaAppHostOSX >/dev/null
+dotnet build -v q -nologo DalrotiaAppHostOSX >/dev/null
 dotnet build -v q -nologo stubs/OeServer >/dev/null
 run=$(mktemp -d)
 trap 'kill $(jobs -p) 2>/dev/null' EXIT
@@ -22,4 +22,4 @@ values.update(oe_api=api, oe_websocket='ws://127.0.0.1:${OE_PORT:-5080}/acp', tr
               openvpn_port='${GATEWAY_PORT:-1194}', openvpn_ca=open(sys.argv[1]).read())
 json.dump(values, open(path, 'w'))
 PY
-PATH="$PWD/stubs/bin:$PATH" dotnet 001_DalrotiaAppHostOSX/bin/Debug/net10.0/DalrotiaAppHostOSX.dll "$@"
+PATH="$PWD/stubs/bin:$PATH" dotnet DalrotiaAppHostOSX/bin/Debug/net10.0/DalrotiaAppHostOSX.dll "$@"

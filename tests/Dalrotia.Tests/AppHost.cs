@@ -20,7 +20,7 @@ namespace Dalrotia.Tests
 
         public AppHost(string arguments = "", bool sandboxed = false)
         {
-            var start = new ProcessStartInfo("dotnet", $"{Backend.Root}/001_DalrotiaAppHostOSX/bin/Debug/net10.0/DalrotiaAppHostOSX.dll {arguments}")
+            var start = new ProcessStartInfo("dotnet", $"{Backend.Root}/DalrotiaAppHostOSX/bin/Debug/net10.0/DalrotiaAppHostOSX.dll {arguments}")
             {
                 RedirectStandardInput = true,
                 RedirectStandardOutput = true
